@@ -437,7 +437,7 @@ namespace BelraVex.CLMonitorDumpFilter {
 				}
 				var processInfo = new ClMonitoring.CompilerProcessInfo(
 					0,
-					Path.GetDirectoryName(batFilePath) + Path.DirectorySeparatorChar,
+					Path.GetDirectoryName(Path.GetFullPath(batFilePath)) + Path.DirectorySeparatorChar,
 					line.CompilerPath + " " + GetContentOfRspFileAsOneString(line.ResponseFilePath.Trim('\"')),
 					line.CompilerPath.Trim('\"') + ".exe",
 					CLMonitoringPreprocessor.KEIL5Arm,

@@ -1,0 +1,10 @@
+namespace BelraVex.ObmeRix.CommonTypes
+{
+    public class LicenseInfo
+    {
+        public enum RegistrationStates
+        {
+            Unregistered
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using System.Collections.Generic;
+using System.Xml;
+using System.Xml.Schema;
+using System.Xml.Serialization;
+
+namespace BelraVex.ObmeRix.CommonTypes
+{
+    /// <summary>
+    /// A Dictionary that XmlSerializer can write and read back: each pair is an "item" element
+    /// holding a "key" and a "value" element.
+    /// </summary>
+    [XmlRoot("dictionary")]
+    public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IXmlSerializable
+    {
+        private const string ItemElement = "item";
+        private const string KeyElement = "key";
+        private const string ValueElement = "value";
+
+        public SerializableDictionary() { }
+
+        public SerializableDictionary(IEqualityComparer<TKey> comparer) : base(comparer) { }
+
+        public SerializableDictionary(int capacity, IEqualityComparer<TKey> comparer) : base(capacity, comparer) { }
+
+        public XmlSchema GetSchema()
+        {
+            return null;
+        }
+
+        public void ReadXml(XmlReader reader)
+        {
+            var keySerializer = new XmlSerializer(typeof(TKey));
+            var valueSerializer = new XmlSerializer(typeof(TValue));
+            var isEmpty = reader.IsEmptyElement;
+            reader.ReadStartElement();
+            if (isEmpty)
+                return;
+            reader.MoveToContent();
+            while (reader.NodeType == XmlNodeType.Element)
+            {
+                reader.ReadStartElement(ItemElement);
+                reader.ReadStartElement(KeyElement);
+                var key = (TKey)keySerializer.Deserialize(reader);
+                reader.ReadEndElement();
+                reader.ReadStartElement(ValueElement);
+                var value = (TValue)valueSerializer.Deserialize(reader);
+                reader.ReadEndElement();
+                reader.ReadEndElement();
+                this[key] = value;
+                reader.MoveToContent();
+            }
+            reader.ReadEndElement();
+        }
+
+        public void WriteXml(XmlWriter writer)
+        {
+            var keySerializer = new XmlSerializer(typeof(TKey));
+            var valueSerializer = new XmlSerializer(typeof(TValue));
+            foreach (var pair in this)
+            {
+                writer.WriteStartElement(ItemElement);
+                writer.WriteStartElement(KeyElement);
+                keySerializer.Serialize(writer, pair.Key);
+                writer.WriteEndElement();
+                writer.WriteStartElement(ValueElement);
+                valueSerializer.Serialize(writer, pair.Value);
+                writer.WriteEndElement();
+                writer.WriteEndElement();
+            }
+        }
+    }
+}
