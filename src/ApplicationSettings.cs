@@ -141,11 +141,11 @@ namespace BelraVex.ObmeRix
         }
 
         /// <summary>
-        /// The solutionDir argument is not used; the configured SourceTreeRoot is always returned.
+        /// The solution folder when UseSolutionDirAsSourceTreeRoot is set, else SourceTreeRoot.
         /// </summary>
         public string GetActiveSourceTreeRoot(string solutionDir)
         {
-            return SourceTreeRoot;
+            return UseSolutionDirAsSourceTreeRoot ? solutionDir : SourceTreeRoot;
         }
 
         public string TransformPathToAbsolute(string relativePath, string solutionDir = "")
