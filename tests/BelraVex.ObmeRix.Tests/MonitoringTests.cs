@@ -34,9 +34,9 @@ public class MonitoringTests : IDisposable
 
     private string InDir(string name) => Path.Combine(_dir, name);
 
-    private static int RunInShell(string command, string directory)
+    private static int Run(string program, string arguments, string directory)
     {
-        using (var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + command + "'") { UseShellExecute = false, WorkingDirectory = directory }))
+        using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, WorkingDirectory = directory }))
         {
             process.WaitForExit();
             return process.ExitCode;
@@ -52,7 +52,10 @@ public class MonitoringTests : IDisposable
         monitoring.MonitoringCompleted += (sender, e) => { result = e; completed.Set(); };
 
         monitoring.StartMonitoring(Process.GetCurrentProcess().Id);
-        Assert.Equal(0, RunInShell("gcc -c a.c b.c -I inc -DX=1", _dir));
+        // The first pass queries every running process; a build as short as this one could end
+        // while it does.
+        Thread.Sleep(1000);
+        Assert.Equal(0, Run("gcc", "-c a.c b.c -I inc -DX=1", _dir));
         monitoring.StopMonitoring(InDir("dump.gz"));
         Assert.True(completed.Wait(TimeSpan.FromSeconds(60)));
 
@@ -61,7 +64,7 @@ public class MonitoringTests : IDisposable
         Assert.Equal(CLMonitoringPreprocessor.GCC, a.preprocessor);
         Assert.Contains(InDir("inc"), a.IncludeDirs);
         // The command line preprocesses for real.
-        Assert.Equal(0, RunInShell(a.PreprocessorImageLine + " " + a.PreprocessorCommandLine, _dir));
+        Assert.Equal(0, Run(a.PreprocessorImageLine, a.PreprocessorCommandLine, _dir));
         Assert.Contains("int a(void) { return 1 + 1; }", File.ReadAllText(a.PreprocessedFileName));
 
         var recorded = Assert.Single(ClMonitoring.ReadCompilationDump(InDir("dump.gz")), info => info.Preprocessor == CLMonitoringPreprocessor.GCC);
