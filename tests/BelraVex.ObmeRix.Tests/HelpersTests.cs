@@ -74,7 +74,7 @@ public class HelpersTests
     }
 
     [Fact]
-    public void ABlockableTaskIsBlockedUntilItsBlockersEnd()
+    public async Task ABlockableTaskIsBlockedUntilItsBlockersEnd()
     {
         var release = new ManualResetEventSlim();
         var blocker = Task.Run(() => release.Wait());
@@ -82,7 +82,7 @@ public class HelpersTests
 
         Assert.True(task.IsBlocked);
         release.Set();
-        blocker.Wait();
+        await blocker;
         Assert.False(task.IsBlocked);
         Assert.False(new BlockableTask(_ => { }, null, new Task[0]).IsBlocked);
     }
