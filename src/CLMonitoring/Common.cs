@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 
@@ -7,10 +8,22 @@ namespace BelraVex.ObmeRix.CLMonitoring
     public static class Common
     {
         /// <summary>
+        /// Versions already asked for, by compiler and image: a build launches the same compiler
+        /// many times, and each launch's entry asks again.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Version> KnownVersions = new ConcurrentDictionary<string, Version>();
+
+        /// <summary>
         /// Runs the compiler with its version switch and returns the first dotted number it prints,
-        /// from standard output or standard error (cl prints its banner there).
+        /// from standard output or standard error (cl prints its banner there). A failure is not
+        /// remembered.
         /// </summary>
         public static Version GetCompilerVersion(CLMonitoringPreprocessor compiler, string imagePath)
+        {
+            return KnownVersions.GetOrAdd(compiler + "|" + imagePath, key => QueryCompilerVersion(compiler, imagePath));
+        }
+
+        private static Version QueryCompilerVersion(CLMonitoringPreprocessor compiler, string imagePath)
         {
             string versionSwitch;
             switch (compiler)
