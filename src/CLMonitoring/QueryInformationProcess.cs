@@ -73,23 +73,7 @@ namespace BelraVex.ObmeRix.CLMonitoring
                 Thread.Sleep(2);
                 image = ReadLink(ProcPath(processId, "exe"));
             }
-            if (image == null)
-                return false;
-            try
-            {
-                // ELF header: byte 4 is the class, 2 for 64-bit images.
-                using (var stream = File.OpenRead(ProcPath(processId, "exe")))
-                {
-                    var header = new byte[5];
-                    is64BitProcess = stream.Read(header, 0, header.Length) == header.Length && header[4] == 2;
-                }
-                return true;
-            }
-            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
-            {
-                logger.TraceEvent(TraceEventType.Verbose, 0, $"Process {processId}: {ex.Message}");
-                return false;
-            }
+            return image != null;
         }
 
         /// <summary>

@@ -41,7 +41,7 @@ namespace BelraVex.ObmeRix.CommonTypes
     }
 
     /// <summary>
-    /// The analysis mode handed to the analyzer; the m_No... members leave their bit unset.
+    /// The analysis mode handed to the analyzer; m_WindowsMode and the m_No... members set no bit.
     /// </summary>
     [Flags]
     public enum AnalyzerMode
@@ -49,7 +49,7 @@ namespace BelraVex.ObmeRix.CommonTypes
         m_No64bitMode = 0,
         m_NoGeneralAnalysis = 0,
         m_64On = 1,
-        m_WindowsMode = 2,
+        m_WindowsMode = 0,
         m_GeneralAnalysis = 4,
         m_OptimizationMListings = 8,
         m_CSharpAnalysis = 16,

@@ -83,11 +83,11 @@ public class ApplicationSettingsTests
     public void AnalysisModeFollowsTheDisabledAnalyses()
     {
         var settings = new ApplicationSettings();
-        Assert.Equal(1 | 2 | 4 | 8, SettingsUtils.GetAnalysisMode(settings));
+        Assert.Equal(1 | 4 | 8, SettingsUtils.GetAnalysisMode(settings));
 
-        settings.Disable64BitAnalysis = settings.DisableGAAnalysis = settings.DisableOPAnalysis = true;
-        settings.DisableCSAnalysis = settings.DisableMISRAAnalysis = false;
-        Assert.Equal(2 | 16 | 32, SettingsUtils.GetAnalysisMode(settings));
+        settings.Disable64BitAnalysis = settings.DisableGAAnalysis = settings.DisableOPAnalysis =
+            settings.DisableCSAnalysis = settings.DisableMISRAAnalysis = true;
+        Assert.Equal(1024, SettingsUtils.GetAnalysisMode(settings));
     }
 
     [Fact]
