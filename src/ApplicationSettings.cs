@@ -428,8 +428,8 @@ namespace BelraVex.ObmeRix
 
             if (settingVersion < new Version(5, 6))
             {
-                // Add ending slashes to source tree roots
-                if (SourceTreeRoot != null)
+                // Add ending slashes to source tree roots; an empty root stays empty
+                if (!string.IsNullOrEmpty(SourceTreeRoot))
                 {
                     if (!SourceTreeRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
                     {

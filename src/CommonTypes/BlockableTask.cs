@@ -7,7 +7,7 @@ namespace BelraVex.ObmeRix.CommonTypes
 {
     public class BlockableTask : Task, IBlockable, IWeighted
     {
-        private IEnumerable<Task> BlockingTasks { get; set; }
+        private IEnumerable<Task> BlockingTasks { get; set; } = Enumerable.Empty<Task>();
 
         public BlockableTask(Action action, uint weight = 0) : base(action)
         {

@@ -115,6 +115,10 @@ public class ApplicationSettingsTests
         Assert.StartsWith("V001 V122 V126 V201 V202 V203 V2001 V2002 V2003 ", settings.DisableDetectableErrors);
         Assert.EndsWith("V2013 V2501 V2502 V2503 V2504 V2505 V2506 V2507 V2508 V2509 V2510 V2511 V2512 V2513 V2514 V2515 V2516 V2517 V2518 V2519 V2520 V2521 V2522 V2523 V2524 V2525 ", settings.DisableDetectableErrors);
         Assert.DoesNotContain("V1006", settings.DisableDetectableErrors);
+
+        var fresh = new ApplicationSettings();
+        fresh.Upgrade(new Version(7, 24));
+        Assert.Equal(string.Empty, fresh.SourceTreeRoot);
     }
 
     [Fact]

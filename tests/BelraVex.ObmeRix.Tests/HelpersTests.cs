@@ -85,6 +85,7 @@ public class HelpersTests
         await blocker;
         Assert.False(task.IsBlocked);
         Assert.False(new BlockableTask(_ => { }, null, new Task[0]).IsBlocked);
+        Assert.False(new BlockableTask(() => { }, 5).IsBlocked);
     }
 
     [Fact]
