@@ -245,7 +245,7 @@ namespace BelraVex.CLMonitorDumpFilter {
 								exitCode = ErrorLevels.IncorrectCMDArgument;
 							}
 						}
-					}, () => Environment.Exit(2)); // automatically displays help
+					}, () => Environment.Exit((int) ErrorLevels.IncorrectCMDArgument)); // automatically displays help
 				}
 			}
 			catch (Exception ex) {
@@ -297,16 +297,16 @@ namespace BelraVex.CLMonitorDumpFilter {
 
 		private static void FilterDump(List<ClMonitoring.CompilerProcessInfo> compilerProcessInfosToFilter,
 			string listOfSourceFilesToAnalyze) {
-			var sourceFilesDictionary = new HashSet<string>(File.ReadLines(listOfSourceFilesToAnalyze),
+			var sourceFiles = new HashSet<string>(File.ReadLines(listOfSourceFilesToAnalyze),
 				StringComparer.OrdinalIgnoreCase);
 			// Walks backwards so RemoveAt(i) never shifts an element that has not been checked
 			// yet.
 			for (var i = compilerProcessInfosToFilter.Count - 1; i >= 0; i--) {
 				// The last quoted token on the command line is taken as the compiled source file;
 				// a command line with no quoted token is always kept.
-				var maxPriority = Regex.Match(compilerProcessInfosToFilter[i].CommandLine, "\"[^\"]*\"", RegexOptions.RightToLeft);
-				if (maxPriority.Success) {
-					var fileForCheck = maxPriority.Value.Trim('\"');
+				var lastQuotedToken = Regex.Match(compilerProcessInfosToFilter[i].CommandLine, "\"[^\"]*\"", RegexOptions.RightToLeft);
+				if (lastQuotedToken.Success) {
+					var fileForCheck = lastQuotedToken.Value.Trim('\"');
 					// Relative names are resolved against the directory the compiler ran in, so
 					// they can match the absolute paths written by appendSourcesList.
 					if (!Path.IsPathRooted(fileForCheck)) {
@@ -315,7 +315,7 @@ namespace BelraVex.CLMonitorDumpFilter {
 
 					// The lookup ignores case but not path form, so "a\..\b.c" and "b.c" are
 					// treated as different files.
-					if (!sourceFilesDictionary.Contains(fileForCheck)) {
+					if (!sourceFiles.Contains(fileForCheck)) {
 						compilerProcessInfosToFilter.RemoveAt(i);
 					}
 				}
@@ -367,8 +367,8 @@ namespace BelraVex.CLMonitorDumpFilter {
 			var envVars = new SerializableDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 			// Starts from this process's environment, so the batch file's set lines override
 			// inherited values and add new ones.
-			foreach (DictionaryEntry var in Environment.GetEnvironmentVariables()) {
-				envVars.Add((string) var.Key, (string) var.Value);
+			foreach (DictionaryEntry entry in Environment.GetEnvironmentVariables()) {
+				envVars.Add((string) entry.Key, (string) entry.Value);
 			}
 
 			foreach (var line in batFileContent) {
@@ -413,9 +413,9 @@ namespace BelraVex.CLMonitorDumpFilter {
 
 			public string ResponseFilePath { get; }
 
-			public OriginCommandLine(string compilerPath, string preprocFilePath) {
+			public OriginCommandLine(string compilerPath, string responseFilePath) {
 				CompilerPath = compilerPath;
-				ResponseFilePath = preprocFilePath;
+				ResponseFilePath = responseFilePath;
 			}
 
 			public string GetCommandLineOrigin() {
