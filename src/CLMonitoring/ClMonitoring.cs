@@ -45,26 +45,26 @@ namespace BelraVex.ObmeRix.CLMonitoring
             /// XmlSerializer needs a parameterless constructor; it may be private.
             /// </summary>
             private CompilerProcessInfo() { }
-            public CompilerProcessInfo(int id, string cd, string cmd, string img, CLMonitoringPreprocessor processName, SerializableDictionary<string, string> environmantVariables)
+            public CompilerProcessInfo(int id, string cd, string cmd, string img, CLMonitoringPreprocessor preprocessor, SerializableDictionary<string, string> environmentVariables)
             {
                 Pid = id;
                 CurrentDirectory = cd;
                 CommandLine = cmd;
                 ImageLine = img;
-                Preprocessor = processName;
-                Environment = environmantVariables;
+                Preprocessor = preprocessor;
+                Environment = environmentVariables;
                 // The six-argument form leaves the raw command line empty; only the
                 // keep-intermediate-files path records it, using the seven-argument form.
                 CommandLineOrigin = string.Empty;
             }
-            public CompilerProcessInfo(int id, string cd, string cmd, string img, CLMonitoringPreprocessor processName, SerializableDictionary<string, string> environmantVariables, string log_cmd)
+            public CompilerProcessInfo(int id, string cd, string cmd, string img, CLMonitoringPreprocessor preprocessor, SerializableDictionary<string, string> environmentVariables, string log_cmd)
             {
                 Pid = id;
                 CurrentDirectory = cd;
                 CommandLine = cmd;
                 ImageLine = img;
-                Preprocessor = processName;
-                Environment = environmantVariables;
+                Preprocessor = preprocessor;
+                Environment = environmentVariables;
                 CommandLineOrigin = log_cmd;
             }
         }
@@ -256,7 +256,7 @@ namespace BelraVex.ObmeRix.CLMonitoring
         /// </summary>
         /// <param name="processID">Process ID</param>
         [HandleProcessCorruptedStateExceptions]
-        private void QueryProcessEnvironment(UInt32 processID, int exprectedParentID)
+        private void QueryProcessEnvironment(UInt32 processID, int expectedParentID)
         {
             IDictionary<string, string> Environment = new SerializableDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string currentDirectory = String.Empty;
@@ -268,14 +268,14 @@ namespace BelraVex.ObmeRix.CLMonitoring
             string commandLineOriginal = string.Empty;
             try
             {
-                if (exprectedParentID > 0)
+                if (expectedParentID > 0)
                 {
                     // if Parent was cmd.exe, ignore this process
                     try
                     {
                         // A Win32Exception here usually means the process could not be opened for
                         // lack of rights, so the process is skipped and the error logged.
-                        if (!CheckProcessParent(processID, (UInt32)exprectedParentID, _logger))
+                        if (!CheckProcessParent(processID, (UInt32)expectedParentID, _logger))
                         {
                             return;
                         }
@@ -683,13 +683,12 @@ namespace BelraVex.ObmeRix.CLMonitoring
                 }
                 using (baseStream)
                 {
-                    var dataStream = baseStream;
                     var settings = new XmlReaderSettings();
                     // XML 1.0 rejects some control characters that command lines can contain, so
                     // character checks are turned off.
                     settings.CheckCharacters = false; // EVBENOR-Studio_Cmd.exe crashes if it finds illegal characters in the XML log 
                                                       // (there could be such characters e.g in command lines)
-                    using (XmlReader reader = XmlReader.Create(dataStream, settings))
+                    using (XmlReader reader = XmlReader.Create(baseStream, settings))
                     {
                         XmlSerializer formatter = new XmlSerializer(typeof(List<CompilerProcessInfo>));
                         return (List<CompilerProcessInfo>)formatter.Deserialize(reader);
@@ -723,18 +722,17 @@ namespace BelraVex.ObmeRix.CLMonitoring
                     for (int i = processListID.Count - 1; i >= 0; i--)
                     {
                         var knownProcessId = processListID[i];
-                        bool bProcessWasClosed = false;
+                        bool bProcessIsRunning = false;
                         for (int j = currentProcessInLoop.Length - 1; j >= 0; j--)
                         {
                             if (currentProcessInLoop[j] == knownProcessId)
                             {
-                                // Despite the name, true means the process is still running.
-                                bProcessWasClosed = true;
+                                bProcessIsRunning = true;
                                 break;
                             }
                         }
                         // if we already remembered a process but didn't find it while enumerating processes -- it was closed
-                        if (!bProcessWasClosed)
+                        if (!bProcessIsRunning)
                         {
                             processListID.RemoveAt(i);
                         }
