@@ -123,17 +123,15 @@ namespace BelraVex.ObmeRix
             // а вот становка слэша как был в исходном варианте нужна
             // как еще мы сопоставим строки вида D:\\ и D:, где во второй нет заверашющего слэша
 
-            var charArray = sourceRoot.ToCharArray();
             // The root is known to be non-blank here, so indexing the last character cannot go out
             // of range.
-            var lastChar = charArray[charArray.Length - 1];
+            var lastChar = sourceRoot[sourceRoot.Length - 1];
             // A root without a trailing separator, such as "D:", would not compare against
             // "D:\src\a.cpp"; adding it makes "D:\" the prefix.
             if (lastChar != Path.DirectorySeparatorChar)
                 sourceRoot += Path.DirectorySeparatorChar;
             string resultPath;
-            var res = PathUtils.ConstructRelativePath(sourceRoot, absolutePath, out resultPath);
-            if(!res)
+            if (!PathUtils.ConstructRelativePath(sourceRoot, absolutePath, out resultPath))
                 return absolutePath;
 
             // Example: root "C:\proj\" and "C:\proj\src\a.cpp" give "|?|\src\a.cpp".
@@ -256,9 +254,9 @@ namespace BelraVex.ObmeRix
         }
 
         // Merges given secondary settings to this settings
-        public void MergeFrom(ApplicationSettings settignsToMerge, IEnumerable<string> specifiedNodes)
+        public void MergeFrom(ApplicationSettings settingsToMerge, IEnumerable<string> specifiedNodes)
         {
-            var fields = settignsToMerge.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+            var fields = settingsToMerge.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
             var specifiedFields = fields.Where(@field => specifiedNodes.Any(node => node.Equals(@field.Name, StringComparison.InvariantCultureIgnoreCase)));
             foreach (var field in specifiedFields)
             {
@@ -268,12 +266,12 @@ namespace BelraVex.ObmeRix
                     var type = field.FieldType.GetElementType();
                     // The "as object[]" cast succeeds only for arrays of reference types; arrays
                     // of value types are skipped and left untouched.
-                    var objects1 = field.GetValue(this) as object[];
-                    var objects2 = field.GetValue(settignsToMerge) as object[];
-                    if (objects1 != null && objects2 != null && type != null)
+                    var currentItems = field.GetValue(this) as object[];
+                    var itemsToMerge = field.GetValue(settingsToMerge) as object[];
+                    if (currentItems != null && itemsToMerge != null && type != null)
                     {
-                        var objectList = new List<object>(objects1);
-                        objectList.AddRange(objects2);
+                        var objectList = new List<object>(currentItems);
+                        objectList.AddRange(itemsToMerge);
                         // Union of both arrays with duplicates removed, current entries first.
                         objectList = objectList.Distinct().ToList();
                         // A typed array is rebuilt because the field cannot be set to an object[]
@@ -286,18 +284,18 @@ namespace BelraVex.ObmeRix
                 }
                 else if (field.Name == DisableDetectableErrorsName)
                 {
-                    var string1 = field.GetValue(this) as string;
-                    var string2 = field.GetValue(settignsToMerge) as string;
-                    if (string1 != null && string2 != null)
+                    var currentCodes = field.GetValue(this) as string;
+                    var codesToMerge = field.GetValue(settingsToMerge) as string;
+                    if (currentCodes != null && codesToMerge != null)
                     {
-                        var codes = string2.Split(' ');
+                        var codes = codesToMerge.Split(' ');
                         foreach (var code in codes)
-                            SettingsUtils.ModifyDetactableErrors(ref string1, code.Trim(), false);
-                        field.SetValue(this, string1);
+                            SettingsUtils.ModifyDetactableErrors(ref currentCodes, code.Trim(), false);
+                        field.SetValue(this, currentCodes);
                     }
                 }
                 else
-                    field.SetValue(this, field.GetValue(settignsToMerge));
+                    field.SetValue(this, field.GetValue(settingsToMerge));
             }
         }
 

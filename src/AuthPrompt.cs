@@ -55,7 +55,7 @@ namespace BelraVex.ObmeRix
         }
 
         [DllImport("credui", CharSet = CharSet.Unicode)]
-        static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO creditUR,
+        static extern CredUIReturnCodes CredUIPromptForCredentials(ref CREDUI_INFO credUiInfo,
             string targetName,
             IntPtr reserved1,
             int iError,

@@ -71,7 +71,7 @@ namespace BelraVex.ObmeRix {
 		/// </summary>
 		private static ApplicationSettings LoadSettingsInternal(string settingsPath, bool autoSettingsImportRequired = true, bool throwException = true) {
 			Exception readException = null;
-			var settings = (ApplicationSettings)null;
+			ApplicationSettings settings = null;
 			EnvironmentUtils.ExecuteSynchronousOperationThroughMutex(() => {
 				readException = DeserializeSettingsFile(settingsPath, ref settings);
 			}, settingsPath.ToLower().GetMD5());

@@ -38,8 +38,8 @@ namespace BelraVex.ObmeRix {
 	        } else {
 		        // For example, 70000 characters gives ceil(70000 / 31867) = 3 chunks, with the
 		        // last one holding 6266 characters.
-		        var ended = (int)Math.Ceiling((double)message.Length / MAX_MESSAGE_LENGTH);
-		        foreach (var item in Enumerable.Range(0, ended).Select(i =>
+		        var chunkCount = (int)Math.Ceiling((double)message.Length / MAX_MESSAGE_LENGTH);
+		        foreach (var item in Enumerable.Range(0, chunkCount).Select(i =>
 			        message.Length - ((i + 1) * MAX_MESSAGE_LENGTH) >= 0 ? message.Substring(i * MAX_MESSAGE_LENGTH, MAX_MESSAGE_LENGTH) : 
 				        message.Substring(i * MAX_MESSAGE_LENGTH))) {
 			        TraceSource.TraceEvent(eventType, id, item);
